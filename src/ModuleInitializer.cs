@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace Garranix.Classes
+{
+  /// <summary>
+  /// Loads assemblies embedded as resources when the runtime cannot find them on disk.
+  /// </summary>
+  internal class ModuleInitializer
+  {
+    /// <summary>
+    /// Must run before any type from an embedded assembly is first touched, or resolution fails
+    /// before the handler exists.
+    /// </summary>
+    public static void Run()
+    {
+      AppDomain.CurrentDomain.AssemblyResolve +=
+          CurrentDomainAssemblyResolve;
+    }
+
+    static Assembly CurrentDomainAssemblyResolve(object sender, ResolveEventArgs args)
+    {
+      string ns = typeof (ModuleInitializer).Namespace;
+      string resourceName =  ns + ".Resources." + new AssemblyName(args.Name).Name + ".dll";
+
+      return LoadAssemblyFromResource(resourceName);
+    }
+
+    private static Assembly LoadAssemblyFromResource(string sResourceName)
+    {
+      using (Stream stream =
+          Assembly.GetExecutingAssembly().GetManifestResourceStream(sResourceName))
+      {
+        if (stream == null)
+        {
+          // Returning null lets the runtime go on with its normal failure for assemblies that are
+          // not embedded.
+          return null;
+        }
+
+        byte[] assemblyRawBytes = new byte[stream.Length];
+        stream.Read(assemblyRawBytes, 0, assemblyRawBytes.Length);
+        Assembly assembly = Assembly.Load(assemblyRawBytes);
+        return assembly;
+      }
+    }
+  }
+}
