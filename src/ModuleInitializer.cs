@@ -13,6 +13,7 @@ namespace Garranix.Classes
     /// Must run before any type from an embedded assembly is first touched, or resolution fails
     /// before the handler exists.
     /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
     public static void Run()
     {
       AppDomain.CurrentDomain.AssemblyResolve +=
