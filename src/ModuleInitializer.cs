@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 
@@ -9,6 +10,10 @@ namespace Garranix.Classes
   /// </summary>
   internal class ModuleInitializer
   {
+    // The runtime may ask for the same name more than once; one copy is loaded and handed out each
+    // time, so its types stay the same.
+    private static readonly Dictionary<string, Assembly> LoadedAssemblies = new Dictionary<string, Assembly>();
+
     /// <summary>
     /// Must run before any type from an embedded assembly is first touched, or resolution fails
     /// before the handler exists.
@@ -25,7 +30,16 @@ namespace Garranix.Classes
       string ns = typeof (ModuleInitializer).Namespace;
       string resourceName =  ns + ".Resources." + new AssemblyName(args.Name).Name + ".dll";
 
-      return LoadAssemblyFromResource(resourceName);
+      lock (LoadedAssemblies)
+      {
+        Assembly assembly;
+        if (!LoadedAssemblies.TryGetValue(resourceName, out assembly))
+        {
+          assembly = LoadAssemblyFromResource(resourceName);
+          LoadedAssemblies[resourceName] = assembly;
+        }
+        return assembly;
+      }
     }
 
     private static Assembly LoadAssemblyFromResource(string sResourceName)

@@ -170,7 +170,7 @@ namespace Garranix.Classes
     /// </summary>
     private static string FindExecutable(string sFullPath)
     {
-      for (int i = sFullPath.IndexOf(".exe", StringComparison.Ordinal); i != -1; i = sFullPath.IndexOf(".exe", i + 1, StringComparison.Ordinal))
+      for (int i = sFullPath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase); i != -1; i = sFullPath.IndexOf(".exe", i + 1, StringComparison.OrdinalIgnoreCase))
       {
         string exe = sFullPath.Substring(0, i + 4);
         string exe2 = exe.Trim('"');
@@ -308,13 +308,13 @@ namespace Garranix.Classes
     {
       try
       {
-        var sc = new ServiceController(serviceName);
+        using var sc = new ServiceController(serviceName);
         // Uses the 64-bit view so a 32-bit process still reads the real service key rather than a
         // redirected one.
-        RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         // sc.ServiceName is used so a display name given by the caller is turned into the key
         // name.
-        RegistryKey svcStartState = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
+        using RegistryKey svcStartState = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
         if (svcStartState != null)
         {
           var startValue = svcStartState.GetValue("Start");
@@ -341,9 +341,9 @@ namespace Garranix.Classes
     {
       try
       {
-        var sc = new ServiceController(serviceName);
-        RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        RegistryKey svcStartState = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
+        using var sc = new ServiceController(serviceName);
+        using RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using RegistryKey svcStartState = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
         if (svcStartState != null)
         {
           var startValue = svcStartState.GetValue("Start");
@@ -375,7 +375,7 @@ namespace Garranix.Classes
 
       try
       {
-        ServiceController sc = new ServiceController(sService);
+        using ServiceController sc = new ServiceController(sService);
 
         // A disabled service cannot be started, so it is reported as failed rather than attempted.
         if (GetServiceStartState(sService) == StartState.Disabled)
@@ -388,7 +388,7 @@ namespace Garranix.Classes
         WaitForServiceToStabilize(sc);
 
         bool bStarted;
-        // A paused service is also sent Start.
+        // A paused service is sent Continue, as Start would be refused.
         if (sc.Status.Equals(ServiceControllerStatus.Stopped) || sc.Status.Equals(ServiceControllerStatus.Paused))
         {
           int iTries = 0;
@@ -397,7 +397,10 @@ namespace Garranix.Classes
           while (true)
           {
             TheLog.WriteLine("Starting service");
-            sc.Start();
+            if (sc.Status.Equals(ServiceControllerStatus.Paused))
+              sc.Continue();
+            else
+              sc.Start();
             bStarted = !bWait || WaitForStatus(sc, ServiceControllerStatus.Running);
             if ( extraWait > 0 )
             {
@@ -443,10 +446,11 @@ namespace Garranix.Classes
 
       try
       {
-        ServiceController sc = new ServiceController(sService);
+        using ServiceController sc = new ServiceController(sService);
 
-        // Treats Disabled as already stopped without checking the actual status.
-        if (GetServiceStartState(sService) == StartState.Disabled)
+        // A disabled service counts as stopped only once it is stopped; one disabled while running is
+        // still stopped below.
+        if (GetServiceStartState(sService) == StartState.Disabled && sc.Status.Equals(ServiceControllerStatus.Stopped))
         {
           TheLog.WriteLine(LogType.Info, "Service {0} is Disabled, so it's already stopped", sService);
           return true;

@@ -39,6 +39,9 @@ namespace Garranix.Classes.Tests
     {
       Assert.False(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RSDWin32.dll")));
       Assert.Equal("RSDWin32", Assembly.Load("RSDWin32").GetName().Name);
+      // The runtime may raise the resolve event again for the same name, from other referencing code.
+      MethodInfo resolve = typeof(ModuleInitializer).GetMethod("CurrentDomainAssemblyResolve", BindingFlags.NonPublic | BindingFlags.Static);
+      Assert.Same(resolve.Invoke(null, new object[] { null, new ResolveEventArgs("RSDWin32") }), resolve.Invoke(null, new object[] { null, new ResolveEventArgs("RSDWin32") }));
       Assert.Throws<FileNotFoundException>(() => Assembly.Load("NotEmbedded"));
     }
 
@@ -144,7 +147,7 @@ namespace Garranix.Classes.Tests
     }
 
     [Fact]
-    public void ADisabledServiceIsRefusedByStartAndCountedAsStoppedByStop()
+    public void ADisabledServiceIsRefusedByStartAndStoppedByStop()
     {
       Install("Disabled1");
       RSDService.StartService("Disabled1", true);
@@ -152,7 +155,7 @@ namespace Garranix.Classes.Tests
       Install("Disabled2", StartState.Disabled);
 
       Assert.True(RSDService.StopService("Disabled1", true));
-      Assert.Equal(ServiceStatus.Running, RSDService.GetServiceStatus("Disabled1"));
+      Assert.Equal(ServiceStatus.Stopped, RSDService.GetServiceStatus("Disabled1"));
       Assert.False(RSDService.StartService("Disabled2", true));
       Assert.Equal(ServiceStatus.Stopped, RSDService.GetServiceStatus("Disabled2"));
     }

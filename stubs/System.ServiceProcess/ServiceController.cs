@@ -17,7 +17,7 @@ namespace System.ServiceProcess
     Paused = 7
   }
 
-  public class ServiceController
+  public class ServiceController : ComponentModel.Component
   {
     // The lines of a service's file, as stubs/advapi32.c writes them.
     private const int NameLine = 0, DisplayNameLine = 1, BinaryPathLine = 2, StartTypeLine = 3, StateLine = 5;
@@ -102,6 +102,11 @@ namespace System.ServiceProcess
     }
 
     public void Start()
+    {
+      SetStatus(ServiceControllerStatus.Running);
+    }
+
+    public void Continue()
     {
       SetStatus(ServiceControllerStatus.Running);
     }
