@@ -24,13 +24,13 @@ namespace Garranix.Classes
     /// Only formats when arguments are given, so messages with literal braces and no arguments are
     /// written unchanged.
     /// </summary>
-    internal static void WriteLine(LogType logType, string sMessage, params object[] params1)
+    internal static void WriteLine(LogType logType, string sMessage, params object[] args)
     {
       string s;
-      if ( params1.Length == 0 )
+      if ( args.Length == 0 )
         s = new TraceLine(logType, sMessage).ToString();
       else
-        s = new TraceLine(logType, String.Format(sMessage, params1)).ToString();
+        s = new TraceLine(logType, String.Format(sMessage, args)).ToString();
       Trace.WriteLine(s);
     }
 
@@ -39,13 +39,13 @@ namespace Garranix.Classes
       Trace.WriteLine(new TraceLine(LogType.Info, "").ToString());
     }
 
-    internal static void WriteLine(string sMessage, params object[] params1)
+    internal static void WriteLine(string sMessage, params object[] args)
     {
       string s;
-      if (params1.Length == 0)
+      if (args.Length == 0)
         s = new TraceLine(LogType.Info, sMessage).ToString();
       else
-        s = new TraceLine(LogType.Info, String.Format(sMessage, params1)).ToString();
+        s = new TraceLine(LogType.Info, String.Format(sMessage, args)).ToString();
       Trace.WriteLine(s);
     }
   }
