@@ -173,10 +173,10 @@ namespace Garranix.Classes
       for (int i = sFullPath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase); i != -1; i = sFullPath.IndexOf(".exe", i + 1, StringComparison.OrdinalIgnoreCase))
       {
         string exe = sFullPath.Substring(0, i + 4);
-        string exe2 = exe.Trim('"');
-        if (File.Exists(exe2))
+        string exePath = exe.Trim('"');
+        if (File.Exists(exePath))
         {
-          return exe2;
+          return exePath;
         }
       }
 
