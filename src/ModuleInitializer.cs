@@ -56,8 +56,7 @@ namespace Garranix.Classes
 
         byte[] assemblyRawBytes = new byte[stream.Length];
         stream.Read(assemblyRawBytes, 0, assemblyRawBytes.Length);
-        Assembly assembly = Assembly.Load(assemblyRawBytes);
-        return assembly;
+        return Assembly.Load(assemblyRawBytes);
       }
     }
   }

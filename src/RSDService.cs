@@ -91,10 +91,9 @@ namespace Garranix.Classes
           }
 
           var exception = new Win32Exception(Marshal.GetLastWin32Error());
-          string sErrorMessage = exception.Message;
           if (service == IntPtr.Zero)
           {
-            throw new Win32Exception(exception.NativeErrorCode, "CreateService Error: " + sErrorMessage);
+            throw new Win32Exception(exception.NativeErrorCode, "CreateService Error: " + exception.Message);
           }
 
           // The description cannot be passed to CreateService, so it is set in a second call.
@@ -321,8 +320,7 @@ namespace Garranix.Classes
           // Only DWORD values are accepted; anything else yields Unknown.
           if (startValue is int)
           {
-            var value = (StartState)(int)startValue;
-            return value;
+            return (StartState)(int)startValue;
           }
         }
       }
