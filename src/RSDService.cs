@@ -313,10 +313,10 @@ namespace Garranix.Classes
         using RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         // sc.ServiceName is used so a display name given by the caller is turned into the key
         // name.
-        using RegistryKey svcStartState = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
-        if (svcStartState != null)
+        using RegistryKey serviceKey = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
+        if (serviceKey != null)
         {
-          var startValue = svcStartState.GetValue("Start");
+          var startValue = serviceKey.GetValue("Start");
           // Only DWORD values are accepted; anything else yields Unknown.
           if (startValue is int)
           {
@@ -341,15 +341,15 @@ namespace Garranix.Classes
       {
         using var sc = new ServiceController(serviceName);
         using RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using RegistryKey svcStartState = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
-        if (svcStartState != null)
+        using RegistryKey serviceKey = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + sc.ServiceName + "\\", true);
+        if (serviceKey != null)
         {
-          var startValue = svcStartState.GetValue("Start");
+          var startValue = serviceKey.GetValue("Start");
           if (startValue is int)
           {
             var value = (StartState)(int)startValue;
             TheLog.WriteLine("Service start updated, old state: {0}, new: {1}", value, startState);
-            svcStartState.SetValue("Start", (int)startState, RegistryValueKind.DWord);
+            serviceKey.SetValue("Start", (int)startState, RegistryValueKind.DWord);
           }
         }
 
